@@ -173,7 +173,7 @@ namespace ObriMex.Timers
 
         public ApplicationIdleTimer()
         {
-            messageListener = new MessageListener();
+            messageListener = new MessageListener(this);
             // Messages queued before construction are discarded so they do not count as the first
             // activity.
             MessageListener.ClearMessageQueue();
@@ -187,7 +187,7 @@ namespace ObriMex.Timers
             this.idleInterval = idleInterval;
             this.Interval = this.defaultInterval;
             // Unlike the default constructor, this one does not clear the message queue first.
-            messageListener = new MessageListener();
+            messageListener = new MessageListener(this);
         }
 
         protected override void SetEnabled(bool value)

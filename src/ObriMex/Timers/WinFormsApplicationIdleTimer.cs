@@ -459,17 +459,17 @@ namespace ObriMex.Timers
         /// </summary>
         internal class IdleMessageWindow : NativeWindow
         {
-            private const int WM_KEYDOWN = 0x0100;
-            private const int WM_KEYUP = 0x0101;
-            private const int WM_CHAR = 0x0102;
-            private const int WM_SYSKEYDOWN = 0x0104;
-            private const int WM_SYSKEYUP = 0x0105;
-            private const int WM_LBUTTONDOWN = 0x0201;
-            private const int WM_LBUTTONDBLCLK = 0x0203;
-            private const int WM_RBUTTONDOWN = 0x0204;
-            private const int WM_RBUTTONDBLCLK = 0x0206;
-            private const int WM_MBUTTONDOWN = 0x0207;
-            private const int WM_MBUTTONDBLCLK = 0x0209;
+            internal const int WM_KEYDOWN = 0x0100;
+            internal const int WM_KEYUP = 0x0101;
+            internal const int WM_CHAR = 0x0102;
+            internal const int WM_SYSKEYDOWN = 0x0104;
+            internal const int WM_SYSKEYUP = 0x0105;
+            internal const int WM_LBUTTONDOWN = 0x0201;
+            internal const int WM_LBUTTONDBLCLK = 0x0203;
+            internal const int WM_RBUTTONDOWN = 0x0204;
+            internal const int WM_RBUTTONDBLCLK = 0x0206;
+            internal const int WM_MBUTTONDOWN = 0x0207;
+            internal const int WM_MBUTTONDBLCLK = 0x0209;
 
             WinFormsApplicationIdleTimer _timer;
 
