@@ -28,6 +28,25 @@ namespace ObriMex.Timers.Tests
         }
 
         [Fact]
+        public void IdlesBesideOtherTimersThatHoldTheTickAtTheSameMoment()
+        {
+            var log = new EventLog();
+            using (var first = new WinFormsApplicationIdleTimer(2000))
+            using (var second = new WinFormsApplicationIdleTimer(2000))
+            using (var timer = new IdleTimer(2000))
+            {
+                first.WarningInterval = second.WarningInterval = timer.WarningInterval = 1000;
+                timer.Idle += log.Record("Idle");
+                timer.Enabled = true;
+                first.Enabled = true;
+                second.Enabled = true;
+
+                log.WaitFor("Idle");
+                Assert.Equal(1, log.Count("Idle"));
+            }
+        }
+
+        [Fact]
         public void ResetCountsAsInputInTheRelativeIdleTime()
         {
             using (var timer = new IdleTimer())

@@ -276,13 +276,11 @@ namespace ObriMex.Timers
                 }
             }
 
-            // Idle uses the same window of one polling period rather than the isAlreadyIdle flag.
+            // Idle fires once per idle stretch, guarded by the isAlreadyIdle flag, so a poll that
+            // lands late, for example behind another timer's tick, still raises it.
             if (_interval > 0 && (this.GetRelativeSystemIdleTime() >= _interval))
             {
-                // After it fires, the extra sleep plus the normal poll delay push the next reading
-                // past the window. For example, idle fires at 5020 and the next check sees at
-                // least 5112, which is more than 5046.
-                if ((this.GetRelativeSystemIdleTime() - _interval <= this.WINDOWS_SLEEP_PARAMETER))
+                if (!isAlreadyIdle)
                 {
                     this.OnIdle(e);
 
