@@ -16,3 +16,7 @@ build: stubs
 
 test: stubs
 	dotnet test tests/ObriMex.Timers.Tests
+
+demo: stubs
+	dotnet build -v q -nologo examples/IdleDemo
+	mono examples/IdleDemo/bin/Debug/net48/IdleDemo.exe $(ARGS)
