@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-// The input messages counted as activity are those that IdleMessageWindow watches.
+// Input is counted as activity by the same rule that IdleMessageWindow uses.
 using static ObriMex.Timers.WinFormsApplicationIdleTimer.IdleMessageWindow;
 
 namespace ObriMex.Timers
@@ -29,23 +29,9 @@ namespace ObriMex.Timers
 
             public bool PreFilterMessage(ref Message m)
             {
-                switch (m.Msg)
-                {
-                    case WM_KEYDOWN:
-                    case WM_KEYUP:
-                    case WM_CHAR:
-                    case WM_SYSKEYDOWN:
-                    case WM_SYSKEYUP:
-                    case WM_LBUTTONDOWN:
-                    case WM_LBUTTONDBLCLK:
-                    case WM_RBUTTONDOWN:
-                    case WM_RBUTTONDBLCLK:
-                    case WM_MBUTTONDOWN:
-                    case WM_MBUTTONDBLCLK:
-                        lock (messageQueue)
-                            messageQueue.Enqueue(_timer);
-                        break;
-                }
+                if (IsUserInput(m.Msg))
+                    lock (messageQueue)
+                        messageQueue.Enqueue(_timer);
                 return false;
             }
 

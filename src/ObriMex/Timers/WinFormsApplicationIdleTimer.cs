@@ -459,17 +459,17 @@ namespace ObriMex.Timers
         /// </summary>
         internal class IdleMessageWindow : NativeWindow
         {
-            internal const int WM_KEYDOWN = 0x0100;
-            internal const int WM_KEYUP = 0x0101;
-            internal const int WM_CHAR = 0x0102;
-            internal const int WM_SYSKEYDOWN = 0x0104;
-            internal const int WM_SYSKEYUP = 0x0105;
-            internal const int WM_LBUTTONDOWN = 0x0201;
-            internal const int WM_LBUTTONDBLCLK = 0x0203;
-            internal const int WM_RBUTTONDOWN = 0x0204;
-            internal const int WM_RBUTTONDBLCLK = 0x0206;
-            internal const int WM_MBUTTONDOWN = 0x0207;
-            internal const int WM_MBUTTONDBLCLK = 0x0209;
+            private const int WM_KEYDOWN = 0x0100;
+            private const int WM_KEYUP = 0x0101;
+            private const int WM_CHAR = 0x0102;
+            private const int WM_SYSKEYDOWN = 0x0104;
+            private const int WM_SYSKEYUP = 0x0105;
+            private const int WM_LBUTTONDOWN = 0x0201;
+            private const int WM_LBUTTONDBLCLK = 0x0203;
+            private const int WM_RBUTTONDOWN = 0x0204;
+            private const int WM_RBUTTONDBLCLK = 0x0206;
+            private const int WM_MBUTTONDOWN = 0x0207;
+            private const int WM_MBUTTONDBLCLK = 0x0209;
 
             WinFormsApplicationIdleTimer _timer;
 
@@ -483,9 +483,10 @@ namespace ObriMex.Timers
                 _timer = idleTimer;
             }
 
-            protected override void WndProc(ref Message m)
+            // Key messages and mouse button down and double-click messages count as user activity.
+            internal static bool IsUserInput(int msg)
             {
-                switch (m.Msg)
+                switch (msg)
                 {
                     case WM_KEYDOWN:
                     case WM_KEYUP:
@@ -498,12 +499,17 @@ namespace ObriMex.Timers
                     case WM_RBUTTONDBLCLK:
                     case WM_MBUTTONDOWN:
                     case WM_MBUTTONDBLCLK:
-                        // The owner is null until SetOwner is called, and then no activity is
-                        // reported.
-                        if (GetOwner() != null)
-                            GetOwner().HandleUserActivity();
-                        break;
+                        return true;
                 }
+                return false;
+            }
+
+            protected override void WndProc(ref Message m)
+            {
+                // The owner is null until SetOwner is called, and then no activity is
+                // reported.
+                if (IsUserInput(m.Msg) && GetOwner() != null)
+                    GetOwner().HandleUserActivity();
                 // Messages are always passed on to the window's own procedure, so observing input
                 // never swallows it.
                 base.WndProc(ref m);
