@@ -36,5 +36,20 @@ namespace ObriMex.Timers.Tests
                 Assert.Equal(1, keysSeenByForm);
             }
         }
+
+        [Fact]
+        public void IdleIntervalFromTheConstructorBelowTheDefaultWarningStillWarnsFirst()
+        {
+            var log = new EventLog();
+            using (var timer = new ApplicationIdleTimer(500))
+            {
+                timer.IdleWarning += log.Record("IdleWarning");
+                timer.Idle += log.Record("Idle");
+                timer.Enabled = true;
+
+                log.WaitFor("Idle");
+                Assert.Equal(new[] { "IdleWarning", "Idle" }, log.Events);
+            }
+        }
     }
 }

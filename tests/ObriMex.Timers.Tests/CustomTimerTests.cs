@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Xunit;
 
@@ -13,10 +14,15 @@ namespace ObriMex.Timers.Tests
         {
             internal int Ticks;
             internal int Stops;
+            internal readonly HashSet<int> TickThreads = new HashSet<int>();
 
             internal CountingTimer() { Interval = 10; }
 
-            protected override void OnTick(EventArgs e) { Interlocked.Increment(ref Ticks); }
+            protected override void OnTick(EventArgs e)
+            {
+                Interlocked.Increment(ref Ticks);
+                lock (TickThreads) TickThreads.Add(Thread.CurrentThread.ManagedThreadId);
+            }
 
             protected override void OnStopped(EventArgs e) { Interlocked.Increment(ref Stops); }
         }
@@ -36,6 +42,22 @@ namespace ObriMex.Timers.Tests
                 Thread.Sleep(100);
                 Assert.Equal(ticks, timer.Ticks);
                 Assert.Equal(1, timer.Stops);
+            }
+        }
+
+        [Fact]
+        public void EnabledOffAndOnWithinOneIntervalLeavesOneThreadTicking()
+        {
+            using (var timer = new CountingTimer())
+            {
+                timer.Enabled = true;
+                Thread.Sleep(50);
+                timer.Enabled = false;
+                timer.Enabled = true;
+                Thread.Sleep(100);
+                lock (timer.TickThreads) timer.TickThreads.Clear();
+                Thread.Sleep(200);
+                lock (timer.TickThreads) Assert.Single(timer.TickThreads);
             }
         }
     }

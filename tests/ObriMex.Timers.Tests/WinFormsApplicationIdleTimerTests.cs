@@ -26,5 +26,20 @@ namespace ObriMex.Timers.Tests
                 Assert.Equal(new[] { "IdleWarning", "Idle", "IdleWarning", "Idle" }, log.Events);
             }
         }
+
+        [Fact]
+        public void IdleIntervalFromTheConstructorBelowTheDefaultWarningStillWarnsFirst()
+        {
+            var log = new EventLog();
+            using (var timer = new WinFormsApplicationIdleTimer(500))
+            {
+                timer.IdleWarning += log.Record("IdleWarning");
+                timer.Idle += log.Record("Idle");
+                timer.Enabled = true;
+
+                log.WaitFor("Idle");
+                Assert.Equal(new[] { "IdleWarning", "Idle" }, log.Events);
+            }
+        }
     }
 }

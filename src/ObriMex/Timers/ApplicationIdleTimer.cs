@@ -185,6 +185,7 @@ namespace ObriMex.Timers
         {
             this.defaultInterval = 45;
             this.idleInterval = idleInterval;
+            this.warningInterval = Math.Min(this.warningInterval, idleInterval);
             this.Interval = this.defaultInterval;
             // Unlike the default constructor, this one does not clear the message queue first.
             messageListener = new MessageListener(this);

@@ -258,16 +258,16 @@ namespace ObriMex.Timers
 
         private void ThrTicker_Run()
         {
-            while (_enabled && thrTicker != null && thrTicker.IsAlive)
+            while (_enabled && thrTicker == Thread.CurrentThread)
             {
                 try
                 {
                     // Tick, Stopped and the subclass events are raised on this background thread.
                     // Handlers that touch Windows Forms controls must marshal to the UI thread.
                     System.Threading.Thread.Sleep(_interval);
-                    // The flag is checked again after sleeping so that a Stop during the sleep
-                    // produces no further Tick.
-                    if (!_enabled)
+                    // The flag and the thread are checked again after sleeping so that a Stop, or a
+                    // Start that replaced this thread, during the sleep produces no further Tick.
+                    if (!_enabled || thrTicker != Thread.CurrentThread)
                         continue;
 
                     // syncLock is static, so ticks from every timer instance in the process run

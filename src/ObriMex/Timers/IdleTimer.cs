@@ -153,6 +153,7 @@ namespace ObriMex.Timers
         public IdleTimer(int idleInterval)
         {
             _interval = idleInterval;
+            _warnInterval = Math.Min(_warnInterval, idleInterval);
             Interval = WINDOWS_SLEEP_PARAMETER;
         }
 

@@ -40,6 +40,7 @@ namespace ObriMex.Timers
             // Assigned to the field directly, so the idle counter is not reset here; it still
             // starts from the time the field was initialised.
             _idleInterval = idleInterval;
+            _warningInterval = Math.Min(_warningInterval, idleInterval);
             this.Interval = _interval;
             if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
             {
@@ -527,7 +528,7 @@ namespace ObriMex.Timers
                 if (_internalWindow != null)
                 {
                     if (_internalWindow.Handle.ToInt64() >= 0)
-                        _internalWindow.DestroyHandle();
+                        _internalWindow.ReleaseHandle();
                 }
             }
 

@@ -197,6 +197,7 @@ namespace ObriMex.Timers
             // This constructor stores the value without going through IdleInterval, so the idle
             // count starts from construction time.
             this.idleInterval = idleInterval;
+            this.warningInterval = Math.Min(this.warningInterval, idleInterval);
             this.Interval = this.defaultInterval;
         }
 
@@ -355,9 +356,11 @@ namespace ObriMex.Timers
             }
 
             // The hook is attached when the main window's handle is created. If that has already
-            // happened by the first tick, this handler does not fire.
+            // happened, SourceInitialized does not fire again, so the hook is attached at once.
             Application.Current.MainWindow.SourceInitialized -= new EventHandler(this.MainWindow_SourceInitialized);
             Application.Current.MainWindow.SourceInitialized += new EventHandler(this.MainWindow_SourceInitialized);
+            if (this.messageSourceManager == null && PresentationSource.FromVisual(Application.Current.MainWindow) != null)
+                this.MainWindow_SourceInitialized(Application.Current.MainWindow, EventArgs.Empty);
         }
 
         private void MainWindow_SourceInitialized(object sender, EventArgs e)
