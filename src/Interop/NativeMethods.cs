@@ -8,7 +8,7 @@ namespace Interop
     {
         // Retrieves the time of the last input event.
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool GetLastInputInfo(ref LastInputInfo p0);
+        internal static extern bool GetLastInputInfo(ref LastInputInfo lastInputInfo);
 
         // Retrieves the number of milliseconds that have elapsed since the system was started.
         [DllImport("kernel32.dll", SetLastError = true)]
